@@ -1,3 +1,4 @@
+using System.Text;
 using Telbeto.PaymentSystem.Asseco;
 using Telbeto.PaymentSystem.Sdk;
 
@@ -7,6 +8,7 @@ namespace Microsoft.Extensions.DependencyInjection
     {
         public static IServiceCollection AddAssecoSystem(this IServiceCollection services)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             SystemDefinitionAttribute? definition = SystemBase.GetDefinition<AssecoSystem>();
             services.AddHttpClient<AssecoSystemClient>();
             services.AddKeyedScoped<SystemBase, AssecoSystem>(definition.Key);

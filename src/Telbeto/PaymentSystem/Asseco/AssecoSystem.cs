@@ -96,7 +96,7 @@ namespace Telbeto.PaymentSystem.Asseco
             var cardType = CreditCardUtility.GetCardBrand(model.CreditCard.CardNumber);
 
             var base64Converter = new ToBase64Converter();
-            var hash = CryptoUtility.ComputeSha512AndConvert(base64Converter, $"{totalAmount}|{cardType}||{_parameters.ClientId}|{model.Currency.Number}|{model.CreditCard.Cvv}|{expireMonth}|{expireYear}|{model.ReturnURL}|ver3|tr|{model.OrderId}|{model.ReturnURL}|{model.CreditCard.CardNumber}||{rnd}|3D|{""}||{_parameters.StoreKey}", Encoding.GetEncoding(0));
+            var hash = CryptoUtility.ComputeSha512AndConvert(base64Converter, $"{totalAmount}|{cardType}||{_parameters.ClientId}|{model.Currency.Number}|{model.CreditCard.Cvv}|{expireMonth}|{expireYear}|{model.ReturnURL}|ver3|tr|{model.OrderId}|{model.ReturnURL}|{model.CreditCard.CardNumber}||{rnd}|{_parameters.Model}|{""}||{_parameters.StoreKey}", Encoding.GetEncoding(0));
 
             var formData = new Dictionary<string, object>()
             {

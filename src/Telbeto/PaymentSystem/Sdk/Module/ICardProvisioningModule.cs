@@ -1,0 +1,9 @@
+using Telbeto.PaymentSystem.Sdk.Types.Provision;
+
+namespace Telbeto.PaymentSystem.Sdk.Module
+{
+    public interface ICardProvisioningModule
+    {
+        Task<ProvisionCommitResponse> ProvisionCommitAsync(ProvisionCommitModel model);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Telbeto.PaymentSystem.Sdk
+{
+    public abstract class SystemParametersBase
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Telbeto.PaymentSystem.Sdk.Types.Order
+{
+    public enum OrderChargeType
+    {
+        DirectCharge,
+        PreAuthorization
+    }
+}

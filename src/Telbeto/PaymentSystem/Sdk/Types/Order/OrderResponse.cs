@@ -1,0 +1,6 @@
+namespace Telbeto.PaymentSystem.Sdk.Types.Order
+{
+    public class OrderResponse : SystemResponse
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Telbeto.PaymentSystem.Sdk.Types.Provision
+{
+    public class ProvisionCommitResponse : SystemResponse
+    {
+    }
+}

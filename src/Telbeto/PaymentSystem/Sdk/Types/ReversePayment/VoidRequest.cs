@@ -1,0 +1,7 @@
+namespace Telbeto.PaymentSystem.Sdk.Types.ReversePayment
+{
+    public class VoidRequest
+    {
+        public string OrderId { get; set; }
+    }
+}

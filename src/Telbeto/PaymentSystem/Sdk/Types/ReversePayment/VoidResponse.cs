@@ -1,0 +1,6 @@
+namespace Telbeto.PaymentSystem.Sdk.Types.ReversePayment
+{
+    public class VoidResponse : SystemResponse
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telbeto.System.Types
+{
+    public class Currency
+    {
+        public int Number { get; set; }
+    }
+}

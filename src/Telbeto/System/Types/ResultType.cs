@@ -1,0 +1,7 @@
+namespace Telbeto.System.Types
+{
+    public enum ResultType
+    {
+        Succeed
+    }
+}

@@ -21,12 +21,13 @@ system.SetSystemParameters((SystemParametersBase)JsonSerializer.Deserialize(sett
 
 var input = Console.In.ReadToEnd();
 T Read<T>() => JsonSerializer.Deserialize<T>(input, json)!;
+Task<OrderResponse> Complete3d(Complete3dRequest request) => ((I3dSecureCardModule)system).Complete3dPaymentAsync(request.Order, request.Form);
 
 object result = args.FirstOrDefault() switch
 {
     "pay" => await ((ICardPaymentModule)system).PayAsync(Read<OrderRequest>()),
     "3d-form" => (await ((I3dSecureCardModule)system).Create3dPaymentAsync(Read<OrderRequest>())).Content,
-    "3d-complete" => await ((I3dSecureCardModule)system).Complete3dPaymentAsync(Read<Complete3dRequest>().Order, Read<Complete3dRequest>().Form),
+    "3d-complete" => await Complete3d(Read<Complete3dRequest>()),
     "void" => await ((IReversePaymentModule)system).VoidAsync(Read<VoidRequest>()),
     "refund" => await ((IReversePaymentModule)system).RefundAsync(Read<RefundRequest>()),
     "postauth" => await ((ICardProvisioningModule)system).ProvisionCommitAsync(Read<ProvisionCommitModel>()),

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,6 +35,18 @@ namespace Telbeto.PaymentSystem.Asseco.Tests
         }
 
         string? Sent(string path) => _gateway.Sent.XPathSelectElement(path)?.Value;
+
+        static Dictionary<string, string> Fields(string form) => Regex.Matches(form, "name=\"([^\"]*)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+
+        static string Ver3Hash(Dictionary<string, string> fields) =>
+            Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(string.Join("|", fields.Where(f => f.Key != "hash").OrderBy(f => f.Key, StringComparer.OrdinalIgnoreCase).Select(f => f.Value)) + "|KEY")));
+
+        static Dictionary<string, string> GateForm(string mdStatus = "1")
+        {
+            var form = new Dictionary<string, string> { { "mdStatus", mdStatus }, { "md", "MD1" }, { "eci", "05" }, { "xid", "X1" }, { "cavv", "C1" }, { "Ecom_Payment_Card_ExpDate_Month", "03" }, { "Ecom_Payment_Card_ExpDate_Year", "27" } };
+            form["HASH"] = Ver3Hash(form);
+            return form;
+        }
 
         static OrderRequest Order(OrderChargeType chargeType = OrderChargeType.DirectCharge) => new OrderRequest
         {
@@ -89,37 +102,51 @@ namespace Telbeto.PaymentSystem.Asseco.Tests
             var form = (await _system.Create3dPaymentAsync(Order())).Content;
 
             Assert.Contains("action=\"http://gw/3d\" method=\"POST\"", form);
-            var fields = Regex.Matches(form, "name=\"([^\"]*)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+            var fields = Fields(form);
             Assert.Equal(("4111111111111111", "1", "3d"), (fields["pan"], fields["cardType"], fields["storetype"]));
-            var plain = string.Join("|", fields.Where(f => f.Key != "hash").OrderBy(f => f.Key, StringComparer.OrdinalIgnoreCase).Select(f => f.Value)) + "|KEY";
-            Assert.Equal(Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(plain))), fields["hash"]);
+            Assert.Equal(Ver3Hash(fields), fields["hash"]);
         }
 
         [Fact]
-        public async Task Create3dPaymentAsync_OverrideFieldsReplaceOrAdd()
+        public async Task Create3dPaymentAsync_OverrideFieldsReplaceOrAddAndAreHashed()
         {
             var order = Order();
-            order.OverrideFields = new Dictionary<string, object> { { "lang", "en" }, { "refresh", 5 } };
+            order.OverrideFields = new Dictionary<string, object> { { "lang", "en" }, { "refresh", 5 }, { "amount", "9.00" } };
 
             var form = (await _system.Create3dPaymentAsync(order)).Content;
 
             Assert.Contains("name=\"lang\" value=\"en\"", form);
             Assert.DoesNotContain("value=\"tr\"", form);
             Assert.Contains("name=\"refresh\" value=\"5\"", form);
+            var fields = Fields(form);
+            Assert.Equal(Ver3Hash(fields), fields["hash"]);
         }
 
         [Theory]
         [InlineData(OrderChargeType.DirectCharge, "AUTH")]
-        [InlineData(OrderChargeType.PreAuthorization, "PROV")]
+        [InlineData(OrderChargeType.PreAuthorization, "PreAuth")]
         public async Task Complete3dPaymentAsync_SendsWhatTheGatePostedBack(OrderChargeType chargeType, string type)
         {
-            var form = new Dictionary<string, string> { { "md", "MD1" }, { "eci", "05" }, { "xid", "X1" }, { "cavv", "C1" }, { "Ecom_Payment_Card_ExpDate_Month", "03" }, { "Ecom_Payment_Card_ExpDate_Year", "27" } };
-
-            var response = await _system.Complete3dPaymentAsync(Order(chargeType), form);
+            var response = await _system.Complete3dPaymentAsync(Order(chargeType), GateForm());
 
             Assert.Equal(new[] { type, "MD1", "05", "X1", "C1", "03/27" },
                 new[] { "Type", "Number", "PayerSecurityLevel", "PayerTxnId", "PayerAuthenticationCode", "Expires" }.Select(Sent));
             Assert.True(response.Success);
+        }
+
+        [Theory]
+        [InlineData("0", null)]
+        [InlineData("1", "06")]
+        public async Task Complete3dPaymentAsync_RefusesAFailedOrAlteredAuthentication(string mdStatus, string? alteredEci)
+        {
+            var form = GateForm(mdStatus);
+            if (alteredEci is not null)
+                form["eci"] = alteredEci;
+
+            var response = await _system.Complete3dPaymentAsync(Order(), form);
+
+            Assert.False(response.Success);
+            Assert.Null(_gateway.Request);
         }
 
         [Fact]
@@ -168,9 +195,12 @@ namespace Telbeto.PaymentSystem.Asseco.Tests
 
             var response = await client.ExecuteAsync("http://gw/api", new XDocument(new XElement("R", "ş")), new Dictionary<string, string> { { "X-Trace", "t1" } });
 
-            Assert.Equal(Encoding.Latin1.GetBytes("DATA=<R>\u00FE</R>"), _gateway.Body); // ş is 0xFE in ISO-8859-9
+            Assert.Equal(Encoding.Latin1.GetBytes("DATA=%3cR%3e%fe%3c%2fR%3e"), _gateway.Body); // ş is 0xFE in ISO-8859-9
             Assert.Equal("t1", _gateway.Request!.Headers.GetValues("X-Trace").Single());
             Assert.Equal((200, Approved), (response.StatusCode, response.ResponseContent));
+
+            await client.ExecuteAsync("http://gw/api", new XDocument(new XElement("R")));
+            Assert.False(_gateway.Request.Headers.Contains("X-Trace"));
         }
 
         class OtherParameters : SystemParametersBase
@@ -183,7 +213,7 @@ namespace Telbeto.PaymentSystem.Asseco.Tests
             public HttpRequestMessage? Request;
             public byte[] Body = Array.Empty<byte>();
 
-            public XElement Sent => XElement.Parse(Encoding.GetEncoding(28599).GetString(Body).Substring(5));
+            public XElement Sent => XElement.Parse(HttpUtility.UrlDecode(Encoding.ASCII.GetString(Body).Substring(5), Encoding.GetEncoding(28599)));
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
 using System.Xml.Linq;
 
 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -15,7 +16,7 @@ var secureCards = new Dictionary<string, (string Pan, string Xid, string Cavv)>(
 app.MapPost("/servlet/cc5ApiServer", async (HttpRequest http) =>
 {
     var body = await new StreamReader(http.Body, Encoding.GetEncoding(28599)).ReadToEndAsync();
-    var request = XElement.Parse(body.Substring(body.IndexOf('<')));
+    var request = XElement.Parse(HttpUtility.ParseQueryString(body, Encoding.GetEncoding(28599))["DATA"]!);
     string Get(string name) => request.Element(name)?.Value ?? "";
     var orderId = Get("OrderId");
     decimal? total = request.Element("Total") is { } t ? decimal.Parse(t.Value, CultureInfo.InvariantCulture) : null;
@@ -28,7 +29,7 @@ app.MapPost("/servlet/cc5ApiServer", async (HttpRequest http) =>
         orders.TryGetValue(orderId, out var order);
         var type = Get("Type").ToLowerInvariant();
         string? declined;
-        if (type is "auth" or "preauth" or "prov")
+        if (type is "auth" or "preauth")
         {
             var pan = Get("Number");
             if (request.Element("PayerTxnId") is not null)
@@ -76,8 +77,7 @@ app.MapPost("/servlet/cc5ApiServer", async (HttpRequest http) =>
 app.MapPost("/servlet/est3Dgate", async (HttpRequest http) =>
 {
     var form = (await http.ReadFormAsync()).ToDictionary(f => f.Key, f => f.Value.ToString());
-    var plain = string.Join("|", form.Where(f => f.Key is not ("hash" or "encoding")).OrderBy(f => f.Key, StringComparer.OrdinalIgnoreCase).Select(f => f.Value)) + "|" + merchant["StoreKey"];
-    var hashOk = Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(plain))) == form.GetValueOrDefault("hash");
+    var hashOk = Hash(form) == form.GetValueOrDefault("hash");
     var fields = new Dictionary<string, string> { ["oid"] = form.GetValueOrDefault("oid", ""), ["mdStatus"] = hashOk ? "1" : "0" };
     foreach (var name in new[] { "Ecom_Payment_Card_ExpDate_Month", "Ecom_Payment_Card_ExpDate_Year" })
         fields[name] = form.GetValueOrDefault(name, "");
@@ -91,12 +91,17 @@ app.MapPost("/servlet/est3Dgate", async (HttpRequest http) =>
     }
     else
         fields["ErrMsg"] = "Hash mismatch";
+    fields["HASH"] = Hash(fields);
     var inputs = string.Concat(fields.Select(f => $"<input type=\"hidden\" name=\"{f.Key}\" value=\"{WebUtility.HtmlEncode(f.Value)}\" />"));
     var action = WebUtility.HtmlEncode(form.GetValueOrDefault(hashOk ? "okUrl" : "failUrl"));
     return Results.Content($"<html><body onload=\"document.forms[0].submit()\"><form action=\"{action}\" method=\"post\">{inputs}</form></body></html>", "text/html");
 });
 
 app.Run();
+
+// ver3: every posted field but the hash itself and encoding, sorted by name, then the store key.
+string Hash(Dictionary<string, string> fields) => Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(string.Join("|",
+    fields.Where(f => !f.Key.Equals("hash", StringComparison.OrdinalIgnoreCase) && f.Key != "encoding").OrderBy(f => f.Key, StringComparer.OrdinalIgnoreCase).Select(f => f.Value)) + "|" + merchant["StoreKey"])));
 
 static string Token() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
 

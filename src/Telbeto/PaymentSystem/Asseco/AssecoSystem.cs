@@ -95,9 +95,6 @@ namespace Telbeto.PaymentSystem.Asseco
 
             var cardType = CreditCardUtility.GetCardBrand(model.CreditCard.CardNumber);
 
-            var base64Converter = new ToBase64Converter();
-            var hash = CryptoUtility.ComputeSha512AndConvert(base64Converter, $"{totalAmount}|{cardType}||{_parameters.ClientId}|{model.Currency.Number}|{model.CreditCard.Cvv}|{expireMonth}|{expireYear}|{model.ReturnURL}|ver3|tr|{model.OrderId}|{model.ReturnURL}|{model.CreditCard.CardNumber}||{rnd}|{_parameters.Model}|{""}||{_parameters.StoreKey}", Encoding.GetEncoding(0));
-
             var formData = new Dictionary<string, object>()
             {
                 {"pan", model.CreditCard.CardNumber },
@@ -112,7 +109,6 @@ namespace Telbeto.PaymentSystem.Asseco
                 {"okUrl", model.ReturnURL  },
                 {"failUrl", model.ReturnURL  },
                 {"rnd", rnd },
-                {"hash", hash  },
                 {"currency", model.Currency.Number  },
                 {"storetype", _parameters.Model  },
                 {"lang", "tr"  },
@@ -134,6 +130,8 @@ namespace Telbeto.PaymentSystem.Asseco
                 }
             }
 
+            formData["hash"] = ComputeHash(formData);
+
             var formHtml = new FormBuilder(_parameters.SecurePaymentURL, HttpMethod.Post.Method)
                 .AddInputFromModel(formData)
                 .Build();
@@ -148,11 +146,20 @@ namespace Telbeto.PaymentSystem.Asseco
 
         public async Task<OrderResponse> Complete3dPaymentAsync(OrderRequest model, Dictionary<string, string> form)
         {
+            if (form.GetValueOrDefault("mdStatus") is not ("1" or "2" or "3" or "4") || form.GetValueOrDefault("HASH") != ComputeHash(form))
+            {
+                return new OrderResponse
+                {
+                    Success = false,
+                    Error = form.GetValueOrDefault("ErrMsg") ?? "3D authentication failed"
+                };
+            }
+
             var rootElement = new XElement("CC5Request",
                 new XElement("Name", _parameters.Name),
                 new XElement("Password", _parameters.Password),
                 new XElement("ClientId", _parameters.ClientId),
-                new XElement("Type", model.ChargeType == OrderChargeType.DirectCharge ? "AUTH" : "PROV"),
+                new XElement("Type", model.ChargeType == OrderChargeType.DirectCharge ? "AUTH" : "PreAuth"),
                 new XElement("Mode", "P"),
                 new XElement("Email", model.Email),
                 new XElement("OrderId", model.OrderId),
@@ -294,6 +301,16 @@ namespace Telbeto.PaymentSystem.Asseco
                 throw new ArgumentException("parameters is not AsseccoSystemParameters");
 
             this._parameters = (AssecoSystemParameters)parameters;
+        }
+
+        string ComputeHash<T>(Dictionary<string, T> fields)
+        {
+            var values = fields
+                .Where(x => !x.Key.Equals("hash", StringComparison.OrdinalIgnoreCase) && !x.Key.Equals("encoding", StringComparison.OrdinalIgnoreCase))
+                .OrderBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
+                .Select(x => x.Value);
+
+            return CryptoUtility.ComputeSha512AndConvert(new ToBase64Converter(), string.Join("|", values) + "|" + _parameters.StoreKey, Encoding.GetEncoding(0));
         }
 
         static string FormatExpireMonth(int expireMonth)

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text;
+using System.Web;
 
 using System.Xml.Linq;
 using Telbeto.PaymentSystem.Sdk;
@@ -20,14 +21,18 @@ namespace Telbeto.PaymentSystem.Asseco
 
         public async Task<ExecuteResponse> ExecuteAsync(string resourceUri, XDocument req, Dictionary<string, string>? additionalHeaders)
         {
+            var httpRequest = new HttpRequestMessage(HttpMethod.Post, resourceUri)
+            {
+                Content = new StringContent("DATA=" + HttpUtility.UrlEncode(req.ToString(), Encoding.GetEncoding(28599)), Encoding.GetEncoding(28599), "application/x-www-form-urlencoded")
+            };
+
             if (additionalHeaders is not null)
             {
                 foreach (var header in additionalHeaders)
-                    _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
+                    httpRequest.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
 
-            var httpResponse = await _httpClient.PostAsync(resourceUri,
-                new StringContent("DATA=" + req.ToString(), Encoding.GetEncoding(28599), "application/x-www-form-urlencoded"));
+            var httpResponse = await _httpClient.SendAsync(httpRequest);
 
             var content = await httpResponse.Content.ReadAsStringAsync();
 

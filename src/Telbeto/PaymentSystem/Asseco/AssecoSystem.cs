@@ -190,8 +190,8 @@ namespace Telbeto.PaymentSystem.Asseco
             return new OrderResponse
             {
                 Content = response.ResponseContent,
-                Success = providerResponse.Element("CC5Response")?.Element("ProcReturnCode")?.Value?.ToString() == "00",
-                Error = providerResponse.Element("CC5Response")?.Element("ErrMsg")?.Value?.ToString(),
+                Success = providerResponse.Element("CC5Response")?.Element("ProcReturnCode")?.Value == "00",
+                Error = providerResponse.Element("CC5Response")?.Element("ErrMsg")?.Value,
                 ResponseAsDictionary = providerResponse.Convert()
             };
         }
